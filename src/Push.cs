@@ -73,7 +73,7 @@ namespace Push.Controllers
                         ConfigurationManager.AppSettings["PublicKey"],
                         ConfigurationManager.AppSettings["PrivateKey"]);
                         
-                        var client = new WebPushClient(null);
+                        var client = new WebPushClient();
                         try
                         {
                             client.SendNotification(pushSubscription, payload, vapidDetails);
