@@ -67,4 +67,12 @@ public class SiteTests
         Assert.False((bool)(await Get("SendPushNotifications?title=&message=M"))["Success"]);
         Assert.Single(await Messages(live));
     }
+
+    [Fact]
+    public async Task IndexListsTheSubscriptions()
+    {
+        var sub = await NewSubscription();
+        await Subscribe(sub);
+        Assert.Contains("SiteTests: " + sub["endpoint"], await Site.GetStringAsync("/"));
+    }
 }
