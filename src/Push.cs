@@ -30,7 +30,7 @@ namespace Push.Controllers
 
         public ActionResult Index()
         {
-            return View(subscriptions);
+            lock (subscriptions) return View(subscriptions.ToList());
         }
 
         [AcceptVerbs(HttpVerbs.Post)]
@@ -41,17 +41,20 @@ namespace Push.Controllers
             string p256dh = s.keys.p256dh;
             string auth = s.keys.auth;
 
-            Subscription existing = subscriptions.Where(x => x.endpoint == endpoint).FirstOrDefault();
-            if (existing == null)
+            lock (subscriptions)
             {
-                subscriptions.Add(new Subscription()
+                Subscription existing = subscriptions.Where(x => x.endpoint == endpoint).FirstOrDefault();
+                if (existing == null)
                 {
-                    endpoint = endpoint,
-                    auth = auth,
-                    p256dh = p256dh,
-                    agent = this.Request.UserAgent
-                });
+                    subscriptions.Add(new Subscription()
+                    {
+                        endpoint = endpoint,
+                        auth = auth,
+                        p256dh = p256dh,
+                        agent = this.Request.UserAgent
+                    });
 
+                }
             }
             return Json(subscriptions.Count);
         }
@@ -66,7 +69,9 @@ namespace Push.Controllers
                 {
                     string payload = JsonConvert.SerializeObject(new { title = title, message = message });
 
-                    foreach (Subscription subscription in subscriptions)
+                    List<Subscription> targets;
+                    lock (subscriptions) targets = subscriptions.ToList();
+                    foreach (Subscription subscription in targets)
                     {
                         var pushSubscription = new PushSubscription(subscription.endpoint, subscription.p256dh, subscription.auth);
                         var vapidDetails = new VapidDetails("mailto:contact@notifications.example",

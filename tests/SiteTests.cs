@@ -7,7 +7,7 @@ using Xunit;
 // Calls the site and the push-service stand-in that test.sh started.
 public class SiteTests
 {
-    static readonly HttpClient Site = new() { BaseAddress = new Uri("http://127.0.0.1:8080/Notifications/"), DefaultRequestHeaders = { { "User-Agent", "SiteTests" } } };
+    static readonly HttpClient Site = new(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri("http://127.0.0.1:8080/Notifications/"), DefaultRequestHeaders = { { "User-Agent", "SiteTests" } } };
     static readonly HttpClient Stub = new() { BaseAddress = new Uri("http://127.0.0.1:8090/") };
 
     static async Task<JsonNode> Get(string path) => JsonNode.Parse(await Site.GetStringAsync(path));
@@ -66,6 +66,13 @@ public class SiteTests
 
         Assert.False((bool)(await Get("SendPushNotifications?title=&message=M"))["Success"]);
         Assert.Single(await Messages(live));
+
+        // Other browsers subscribing while a send runs must not break it.
+        var more = await Task.WhenAll(Enumerable.Range(0, 40).Select(_ => NewSubscription()));
+        await Task.WhenAll(more.Take(20).Select(Subscribe));
+        var send = Get("SendPushNotifications?title=T&message=M");
+        await Task.WhenAll(more.Skip(20).Select(Subscribe));
+        Assert.True((bool)(await send)["Success"]);
     }
 
     [Fact]
