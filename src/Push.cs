@@ -78,19 +78,19 @@ namespace Push.Controllers
                         ConfigurationManager.AppSettings["PublicKey"],
                         ConfigurationManager.AppSettings["PrivateKey"]);
                         
-                        var client = new WebPushClient();
-                        try
-                        {
-                            client.SendNotification(pushSubscription, payload, vapidDetails);
-                        }
-                        catch (WebPushException exception)
-                        {
-                            errors.Add("Error: " + exception.Message + ". endoPoint:" + subscription.endpoint + "[Codigo:" + exception.StatusCode + "]");
+                        using (var client = new WebPushClient())
+                            try
+                            {
+                                client.SendNotification(pushSubscription, payload, vapidDetails);
+                            }
+                            catch (WebPushException exception)
+                            {
+                                errors.Add("Error: " + exception.Message + ". endoPoint:" + subscription.endpoint + "[Codigo:" + exception.StatusCode + "]");
 
-                            exception.Data["PushEndpoint"] = subscription.endpoint;
-                            exception.Data["StatusCode"] = exception.StatusCode;
+                                exception.Data["PushEndpoint"] = subscription.endpoint;
+                                exception.Data["StatusCode"] = exception.StatusCode;
                             
-                        }
+                            }
                     }
                     response.Success = true;
                     response.Data = errors;
